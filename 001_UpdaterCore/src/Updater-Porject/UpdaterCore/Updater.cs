@@ -1,7 +1,5 @@
 namespace UpdaterCore
 {
-    using FileInfo = UpdaterCore.FileInfo;
-
     /// <summary>
     /// Updater 核心功能实现
     /// </summary>
@@ -300,6 +298,7 @@ namespace UpdaterCore
 
         public void ExecuteDiffernce(FileInfo directory, DirectoryDifference diff)
         {
+            CalculateChanges(directory, diff.ToChangeLog(), false);
         }
     }
 }

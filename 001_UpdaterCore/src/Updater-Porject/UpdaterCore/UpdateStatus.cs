@@ -1,0 +1,9 @@
+namespace UpdaterCore
+{
+    /// <summary>
+    /// 更新状态
+    /// </summary>
+    public class UpdateStatus
+    {
+    }
+}
