@@ -1,4 +1,3 @@
-using AutoUpdaterDotNET;
 using System;
 using System.Buffers;
 using System.Collections.Generic;
@@ -196,6 +195,7 @@ namespace PiUpdater
         {
             LocalLatestVer = 0;
             var localVers = new ChangeLogSet();
+            Directory.CreateDirectory(UpdaterUtil.GetVersionLibPath());
             string[] localVerFiles = Directory.GetFiles(UpdaterUtil.GetVersionLibPath());
             foreach (var f in localVerFiles) {
                 string ext = Path.GetExtension(f);
@@ -406,8 +406,8 @@ namespace PiUpdater
                 }
                 string savePath = saveDir + item.Path;
                 watch.Restart();
-                if (item.Difference == FileDifferenceType.Created
-                || item.Difference == FileDifferenceType.Modified)
+                if (item.Difference == FileDifferenceType.Add
+                || item.Difference == FileDifferenceType.Update)
                 {
                     string error = "";
                     if (item.IsDirectory) {
@@ -482,7 +482,7 @@ namespace PiUpdater
                         errorSb.AppendLine(error);
                     }
                 }
-                else if(item.Difference == FileDifferenceType.Deleted) { 
+                else if(item.Difference == FileDifferenceType.Remove) { 
                     // delete file
                     // DO NOT DELETE FILES out of "LorreLin/Plugins" & "LorreLin/Binaries" directory
                     if (item.Path.StartsWith("/LorreLin/Binaries/") || item.Path.StartsWith("/LorreLin/Plugins/")) { 

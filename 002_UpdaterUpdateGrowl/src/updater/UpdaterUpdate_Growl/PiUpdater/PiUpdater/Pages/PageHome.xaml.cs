@@ -1,4 +1,3 @@
-using FirstFloor.ModernUI.Presentation;
 using System;
 using System.Reflection;
 using System.Windows;
