@@ -14,7 +14,6 @@ namespace PiUpdater
     public partial class MainWindow : Window
     {
         private readonly UpdaterLogic logic = UpdaterLogic.Instance;
-        private PageAbout? pageAbout = null;
         private bool updating = false;
 
         public MainWindow()
@@ -65,11 +64,10 @@ namespace PiUpdater
             lstNews.ItemsSource = logic.NewsList?.List;
 
             panelPages.Visibility = Visibility.Visible;
-            bool firstConnect = pageAbout == null;
+            bool firstConnect = aboutHost.Content == null;
             if (firstConnect)
             {
-                pageAbout = new PageAbout();
-                aboutHost.Content = pageAbout;
+                aboutHost.Content = new PageAbout();
             }
             EnableButtons();
 
