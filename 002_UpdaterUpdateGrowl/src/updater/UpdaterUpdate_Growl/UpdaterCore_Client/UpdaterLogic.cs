@@ -95,6 +95,7 @@ namespace PiUpdater
             try
             {
                 var response = await httpClient.GetAsync(httpUrl);
+                response.EnsureSuccessStatusCode();
                 string s = await response.Content.ReadAsStringAsync();
 
                 T? o = JsonSerializer.Deserialize<T>(s, _jsonOptions);
@@ -112,6 +113,7 @@ namespace PiUpdater
             {
                 HttpClient httpClient = new HttpClient();
                 var response = await httpClient.GetAsync(httpUrl);
+                response.EnsureSuccessStatusCode();
 
                 string dir = Path.GetDirectoryName(savePath) ?? "";
                 if (!Directory.Exists(dir))
@@ -363,6 +365,11 @@ namespace PiUpdater
                 OnDifferenceUpdated();
             }
             MainProgress?.Invoke("", 0);
+            if (curDiff == null)
+            {
+                MainProgress?.Invoke("获取版本更新列表失败，请检查网络!", 0);
+                return "获取版本更新列表失败";
+            }
 
             // Traverse file list on remote
             totalCount = curDiff?.Items?.Count ?? 0;
@@ -405,6 +412,12 @@ namespace PiUpdater
                     uqp = "https://cdn.example" + serverConfig.CdnDir + item.Path;
                 }
                 string savePath = saveDir + item.Path;
+                if (!Path.GetFullPath(savePath).StartsWith(Path.GetFullPath(saveDir) + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
+                {
+                    errorSb.AppendLine($"{item.Path} 路径超出数据目录");
+                    item.Status = "错误: 路径超出数据目录";
+                    continue;
+                }
                 watch.Restart();
                 if (item.Difference == FileDifferenceType.Add
                 || item.Difference == FileDifferenceType.Update)
@@ -521,7 +534,7 @@ namespace PiUpdater
 
             string[] verFiles = Directory.GetFiles(UpdaterUtil.GetVersionLibPath());
             foreach (var f in verFiles) {
-                if (f.EndsWith(".vertemp", StringComparison.OrdinalIgnoreCase)) { 
+                if (errorSb.Length == 0 && f.EndsWith(".vertemp", StringComparison.OrdinalIgnoreCase)) { 
                     string nf = Path.GetDirectoryName(f) + "/" + Path.GetFileNameWithoutExtension(f) + ".piver";
                     try { 
                         File.Move(f, nf);
@@ -565,7 +578,7 @@ namespace PiUpdater
         /// compare each version and update a file
         /// better performance but may have error
         /// </summary>
-        private async Task<DirectoryDifference> compareChangesFast()
+        private async Task<DirectoryDifference?> compareChangesFast()
         {
             DirectoryDifference diff = new DirectoryDifference();
 
@@ -592,9 +605,13 @@ namespace PiUpdater
                         MustUpdate = true;
                     }
                     ChangeLog? cl = await readServerDataObject<ChangeLog>(config.ServerUrl+$"/vers/{ver.VerId}.piver");
+                    if (cl == null)
+                    {
+                        return null;
+                    }
                     string serl = JsonSerializer.Serialize(cl);
                     File.WriteAllText($"{UpdaterUtil.GetVersionLibPath()}/{ver.VerId}.vertemp", serl);
-                    changeSet.VersionList.Add(cl ?? new ChangeLog());
+                    changeSet.VersionList.Add(cl);
                 }
 
             }
@@ -608,7 +625,7 @@ namespace PiUpdater
         /// 对比服务器上所有版本的文件状态
         /// compare file changes over all versions on the server
         /// </summary>
-        private async Task<DirectoryDifference> compareChangesSlow()
+        private async Task<DirectoryDifference?> compareChangesSlow()
         {
             DirectoryDifference diff = new DirectoryDifference();
 
@@ -633,9 +650,13 @@ namespace PiUpdater
                     MustUpdate = true;
                 }
                 ChangeLog? cl = await readServerDataObject<ChangeLog>(config.ServerUrl+$"/vers/{ver.VerId}.piver");
+                if (cl == null)
+                {
+                    return null;
+                }
                 string serl = JsonSerializer.Serialize(cl);
                 File.WriteAllText($"{UpdaterUtil.GetVersionLibPath()}/{ver.VerId}.vertemp", serl);
-                changeSet.VersionList.Add(cl ?? new ChangeLog());
+                changeSet.VersionList.Add(cl);
             }
 
             diff = updater.CalculateChangeList(fileInfo, changeSet, false);
