@@ -115,7 +115,7 @@ namespace UpdaterCore
 
             foreach (var item in VersionList)
             {
-                compact.VersionList.Add((ChangeLogInfo)item);
+                compact.VersionList.Add(item);
             }
 
             return compact;

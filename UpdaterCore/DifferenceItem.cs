@@ -89,15 +89,11 @@ namespace UpdaterCore
         public override void CopyFrom(FileInfo other)
         {
             base.CopyFrom(other);
-            if (other is DifferenceItem)
+            if (other is DifferenceItem item)
             {
-                var item = other as DifferenceItem;
-                if (item != null)
-                {
-                    this.UpdateSize = item.UpdateSize;
-                    this.Difference = item.Difference;
-                    this.Progress = item.Progress;
-                }
+                this.UpdateSize = item.UpdateSize;
+                this.Difference = item.Difference;
+                this.Progress = item.Progress;
             }
         }
     }

@@ -143,13 +143,13 @@ namespace UpdaterCore
         /// </summary>
         /// <param name="file">使用 Parent 链接进行查找</param>
         /// <param name="sizeChange">元素变化字节数</param>
-        private void UpdatePrarentSize(FileInfo file, long sizeChange)
+        private void UpdateParentSize(FileInfo file, long sizeChange)
         {
             if (file == null) return;
             if(file.Parent != null)
             {
                 file.Parent.Size += sizeChange;
-                UpdatePrarentSize(file.Parent, sizeChange);
+                UpdateParentSize(file.Parent, sizeChange);
             }
         }
 
@@ -175,7 +175,7 @@ namespace UpdaterCore
             file.Parent = parentFile;
 
             // 更新目标以及目录计数
-            UpdatePrarentSize(file, file.Size);
+            UpdateParentSize(file, file.Size);
             return parentFile ?? this;
         }
         
@@ -209,7 +209,7 @@ namespace UpdaterCore
             file.Parent = parentFile;
 
             // 更新目标以及目录计数
-            UpdatePrarentSize(file, sizeChange);
+            UpdateParentSize(file, sizeChange);
             return parentFile ?? this;
         }
 
@@ -243,7 +243,7 @@ namespace UpdaterCore
             file.Parent = parentFile;
 
             // 更新目标以及目录计数
-            UpdatePrarentSize(file, sizeChange);
+            UpdateParentSize(file, sizeChange);
             return parentFile ?? this;
         }
 

@@ -94,15 +94,14 @@ namespace UpdaterCore
             }
 
             System.IO.FileInfo[] files = dir.GetFiles();
-            foreach(var @file in files)
+            foreach(var file in files)
             {
                 FileInfo fileItem = new FileInfo();
-                fileItem.Name = @file.Name;
-                fileItem.CreateTime = @file.CreationTime;
-                fileItem.UpdateTime = @file.LastWriteTime;
-                fileItem.Size = @file.Length;
-                var path = GetRelativePath(@file.FullName);
-                fileItem.Path = path;
+                fileItem.Name = file.Name;
+                fileItem.CreateTime = file.CreationTime;
+                fileItem.UpdateTime = file.LastWriteTime;
+                fileItem.Size = file.Length;
+                fileItem.Path = GetRelativePath(file.FullName);
                 fileItem.IsDirectory = false;
                 
                 fileItem.Hash = "";
@@ -119,8 +118,7 @@ namespace UpdaterCore
                 dirItem.CreateTime = directory.CreationTime;
                 dirItem.UpdateTime = directory.LastWriteTime;
                 dirItem.Size = 0;
-                var path = GetRelativePath(directory.FullName);
-                dirItem.Path = path;
+                dirItem.Path = GetRelativePath(directory.FullName);
                 dirItem.IsDirectory = true;
                 dirItem.Hash = ""; // 对文件夹计算 hash 没必要
 
@@ -290,7 +288,7 @@ namespace UpdaterCore
             // 逐个合并版本修改队列，计算最终差异列表
             foreach(var item in changes.VersionList)
             {
-                CalculateChanges(directory!, item, includeEqualItem, diff);
+                CalculateChanges(directory, item, includeEqualItem, diff);
             }
 
             return diff;

@@ -102,8 +102,8 @@ namespace UpdaterCore
                 Directory.CreateDirectory(UpdaterUtil.GetDataDirectoryPath());
                 Directory.CreateDirectory(UpdaterUtil.GetVersionLibPath());
 
-                var file = Path.Combine(UpdaterUtil.GetDataDirectoryPath(), $"__AUTH_TEST--.txt");
-                File.WriteAllText(file, $"文件权限测试文件，看到此文件说明更新器没有删除权限", Encoding.UTF8);
+                var file = Path.Combine(UpdaterUtil.GetDataDirectoryPath(), "__AUTH_TEST--.txt");
+                File.WriteAllText(file, "文件权限测试文件，看到此文件说明更新器没有删除权限", Encoding.UTF8);
                 File.Delete(file);
             }
             catch(Exception ex)
