@@ -1,13 +1,10 @@
 using System;
-using System.Buffers;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
-using System.Runtime.CompilerServices;
-using System.Runtime.Intrinsics.Arm;
 using System.Text;
 using System.Text.Json;
 using System.Threading.Tasks;
@@ -36,7 +33,7 @@ namespace PiUpdater
         public Action<string, int> FileProgress = null!;
         public Action<string, int> MainProgress = null!;
 
-        #region initinalize
+        #region initialize
 
         /// <summary>
         /// single instance 
@@ -96,10 +93,9 @@ namespace PiUpdater
             {
                 var response = await httpClient.GetAsync(httpUrl);
                 response.EnsureSuccessStatusCode();
-                string s = await response.Content.ReadAsStringAsync();
+                string json = await response.Content.ReadAsStringAsync();
 
-                T? o = JsonSerializer.Deserialize<T>(s, _jsonOptions);
-                return o;
+                return JsonSerializer.Deserialize<T>(json, _jsonOptions);
             }
             catch
             {
@@ -171,8 +167,8 @@ namespace PiUpdater
             {
                 try
                 {
-                    string ss = File.ReadAllText(configPath);
-                    config = JsonSerializer.Deserialize<UpConfig>(ss, _jsonOptions);
+                    string json = File.ReadAllText(configPath);
+                    config = JsonSerializer.Deserialize<UpConfig>(json, _jsonOptions);
                 }
                 catch
                 {
@@ -193,7 +189,7 @@ namespace PiUpdater
 
         public int LocalLatestVer { get; set; } = 0;
 
-        private async Task<int> parseLocalLatestedVersion()
+        private async Task<int> parseLocalLatestVersion()
         {
             LocalLatestVer = 0;
             var localVers = new ChangeLogSet();
@@ -233,7 +229,7 @@ namespace PiUpdater
             this.newsList = await readServerDataObject<ProductNewsList>(config.ServerUrl + "/news");
 
             ServerConnected = serverConfig?.ListenPort > 0;
-            await parseLocalLatestedVersion();
+            await parseLocalLatestVersion();
 
             if (serverConfig == null) { 
                 serverConfig = new ServerConfig();
@@ -403,13 +399,13 @@ namespace PiUpdater
             {
                 string mainProgMsg = $"文件 {downloaded} / {totalCount} 数据 {UpdaterUtil.GetFileSizeString(updatedBytes)} / {UpdaterUtil.GetFileSizeString(totalBytesToUpdate)} 进度 {percent}%";
                 MainProgress?.Invoke(mainProgMsg, percent);
-                string uqp = "";
+                string downloadUrl = "";
                 if (string.IsNullOrEmpty(serverConfig?.CdnDir))
                 {
-                    uqp = config.ServerUrl + "/data"+ item.Path;
+                    downloadUrl = config.ServerUrl + "/data"+ item.Path;
                 }
                 else {
-                    uqp = "https://cdn.example" + serverConfig.CdnDir + item.Path;
+                    downloadUrl = "https://cdn.example" + serverConfig.CdnDir + item.Path;
                 }
                 string savePath = saveDir + item.Path;
                 if (!Path.GetFullPath(savePath).StartsWith(Path.GetFullPath(saveDir) + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
@@ -465,7 +461,7 @@ namespace PiUpdater
                                 bool downloadOk = false;
                                 do
                                 {
-                                    await wc.DownloadFileTaskAsync(new Uri(uqp), savePath);
+                                    await wc.DownloadFileTaskAsync(new Uri(downloadUrl), savePath);
                                     if (fastMode) { 
                                         downloadOk = true;
                                         break;
@@ -609,8 +605,8 @@ namespace PiUpdater
                     {
                         return null;
                     }
-                    string serl = JsonSerializer.Serialize(cl);
-                    File.WriteAllText($"{UpdaterUtil.GetVersionLibPath()}/{ver.VerId}.vertemp", serl);
+                    string json = JsonSerializer.Serialize(cl);
+                    File.WriteAllText($"{UpdaterUtil.GetVersionLibPath()}/{ver.VerId}.vertemp", json);
                     changeSet.VersionList.Add(cl);
                 }
 
@@ -654,8 +650,8 @@ namespace PiUpdater
                 {
                     return null;
                 }
-                string serl = JsonSerializer.Serialize(cl);
-                File.WriteAllText($"{UpdaterUtil.GetVersionLibPath()}/{ver.VerId}.vertemp", serl);
+                string json = JsonSerializer.Serialize(cl);
+                File.WriteAllText($"{UpdaterUtil.GetVersionLibPath()}/{ver.VerId}.vertemp", json);
                 changeSet.VersionList.Add(cl);
             }
 
